@@ -11,9 +11,7 @@ using MonoMod.RuntimeDetour.HookGen;
 using RoR2;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
-using UnityEngine.Events;
 using UnityEngine.Rendering;
-using UnityEngine.SceneManagement;
 using RuneFoxMods.DynamicSkins;
 
 #pragma warning disable CS0618
