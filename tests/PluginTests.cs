@@ -51,10 +51,10 @@ public class PluginTests
     }
 
     [Theory]
-    [InlineData("CommandoBody", "MaMowSkinDef", 3, 3)]
-    [InlineData("HuntressBody", "SaiBreeSkinDef", 2, 2)]
-    [InlineData("CaptainBody", "MarkCaptainSkinDef", 7, 1)]
-    public void TheCatalogHoldsEachSkinOnItsBody(string bodyName, string skinName, int rendererInfos, int meshReplacements)
+    [InlineData("CommandoBody", "MaMowSkinDef", 3, 3, 3)]
+    [InlineData("HuntressBody", "SaiBreeSkinDef", 2, 2, 2)]
+    [InlineData("CaptainBody", "MarkCaptainSkinDef", 7, 1, 1)]
+    public void TheCatalogHoldsEachSkinOnItsBody(string bodyName, string skinName, int rendererInfos, int materials, int meshReplacements)
     {
         GameObject body = BodyCatalog.FindBodyPrefab(bodyName);
         GameObject model = Host.Model(body);
@@ -67,6 +67,7 @@ public class PluginTests
         Assert.Equal(skinName + "Icon", skin.icon.name);
         Assert.Same(model, skin.rootObject);
         Assert.Equal(rendererInfos, skin.rendererInfos.Length);
+        Assert.Equal(materials, skin.rendererInfos.Count(info => info.defaultMaterial));
         Assert.Equal(meshReplacements, skin.meshReplacements.Length);
         Assert.All(skin.meshReplacements, replacement => Assert.True(replacement.mesh));
         Renderer[] renderers = model.GetComponentsInChildren<Renderer>(true);
