@@ -97,7 +97,6 @@ namespace RoR2
 
         internal void MakeAvailable()
         {
-            if (available) return;
             available = true;
             onAvailable?.Invoke();
             onAvailable = null;
