@@ -15,9 +15,9 @@ namespace RoR2
         public GameObject rootObject;
         public SkinDef[] baseSkins;
         public UnlockableDef unlockableDef;
-        public GameObjectActivation[] gameObjectActivations = Array.Empty<GameObjectActivation>();
+        public GameObjectActivation[] gameObjectActivations;
         public CharacterModel.RendererInfo[] rendererInfos = Array.Empty<CharacterModel.RendererInfo>();
-        public MeshReplacement[] meshReplacements = Array.Empty<MeshReplacement>();
+        public MeshReplacement[] meshReplacements;
         public MinionSkinReplacement[] minionSkinReplacements;
         public ProjectileGhostReplacement[] projectileGhostReplacements;
 
@@ -45,12 +45,9 @@ namespace RoR2
         {
         }
 
-        /// <summary>Puts the skin's materials, meshes and activations on the renderers and objects it names.</summary>
+        /// <summary>The game puts the skin on the model here; the stand-in draws nothing, so it has nothing to do.</summary>
         public void Apply(GameObject modelObject)
         {
-            foreach (CharacterModel.RendererInfo info in rendererInfos) info.renderer.sharedMaterial = info.defaultMaterial;
-            foreach (MeshReplacement replacement in meshReplacements) ((SkinnedMeshRenderer)replacement.renderer).sharedMesh = replacement.mesh;
-            foreach (GameObjectActivation activation in gameObjectActivations) activation.gameObject.SetActive(activation.shouldActivate);
         }
     }
 
@@ -139,7 +136,7 @@ namespace RoR2
 
 public class DynamicBone : MonoBehaviour
 {
-    public enum FreezeAxis { None, X, Y, Z }
+    public enum FreezeAxis { None }
 
     public Transform m_Root;
     public float m_Damping, m_Elasticity, m_Stiffness, m_Inert, m_Radius, m_EndLength;

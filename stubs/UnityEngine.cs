@@ -28,7 +28,6 @@ namespace UnityEngine
         private static GameObject Copy(GameObject original)
         {
             var copy = new GameObject(original.name);
-            copy.SetActive(original.activeSelf);
             for (int i = 0; i < original.transform.childCount; i++)
             {
                 Copy(original.transform.GetChild(i).gameObject).transform.SetParent(copy.transform, false);
@@ -53,10 +52,6 @@ namespace UnityEngine
 
         public Transform transform { get; }
 
-        public bool activeSelf { get; private set; } = true;
-
-        public void SetActive(bool value) => activeSelf = value;
-
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
 
         public T AddComponent<T>() where T : Component, new()
@@ -69,17 +64,16 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var found = new List<T>();
-            Collect(this, includeInactive, found);
+            Collect(this, found);
             return found.ToArray();
         }
 
-        private static void Collect<T>(GameObject gameObject, bool includeInactive, List<T> found)
+        private static void Collect<T>(GameObject gameObject, List<T> found)
         {
-            if (!includeInactive && !gameObject.activeSelf) return;
             found.AddRange(gameObject.components.OfType<T>());
             for (int i = 0; i < gameObject.transform.childCount; i++)
             {
-                Collect(gameObject.transform.GetChild(i).gameObject, includeInactive, found);
+                Collect(gameObject.transform.GetChild(i).gameObject, found);
             }
         }
     }
@@ -122,13 +116,11 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public Material sharedMaterial;
     }
 
     public class SkinnedMeshRenderer : Renderer
     {
         public Transform[] bones = Array.Empty<Transform>();
-        public Mesh sharedMesh;
     }
 
     public class Material : Object
